@@ -6,143 +6,140 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 
-internal class Module {
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+internal partial class Module {
+	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint FormatMessageW(uint dwFlags, void* lpSource, uint dwMessageId, uint dwLanguageId, ushort* ptr, uint nSize, sbyte** Arguments);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("user32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int MessageBoxW(HWND__* hWnd, ushort* lpText, ushort* lpCaption, uint uType);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int memcmp(void* buf1, void* buf2, uint count);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int WSAStartup(ushort wVersionRequested, WSAData* lpWSAData);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int WSACloseEvent(void* hEvent);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int ioctlsocket(uint s, int cmd, uint* argp);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int WSAEnumNetworkEvents(uint s, void* hEventObject, _WSANETWORKEVENTS* lpNetworkEvents);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint WSAWaitForMultipleEvents(uint cEvents, void** lphEvents, int fWaitAll, uint dwTimeout, int fAlertable);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern int WSAGetLastError();
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int connect(uint s, sockaddr* name, int namelen);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int WSAEventSelect(uint s, void* hEventObject, int lNetworkEvents);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* WSACreateEvent();
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int recv(uint s, sbyte* buf, int len, int flags);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* calloc(uint num, uint size);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint strlen(sbyte* str);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint inet_addr(sbyte* cp);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void free(void* memblock);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* strncpy(sbyte* dest, sbyte* source, uint count);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern hostent* gethostbyname(sbyte* name);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int strcmp(sbyte* __haddr0, sbyte* __haddr1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* inet_ntoa(in_addr __haddr0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern uint htonl(uint hostlong);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern servent* getservbyname(sbyte* name, sbyte* proto);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern ushort htons(ushort hostshort);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint strtoul(sbyte* str, sbyte** endptr, int @base);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-	public static extern int closesocket(uint s);
-
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* strchr(sbyte* str, int ch);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern hostent* gethostbyaddr(sbyte* addr, int len, int type);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern servent* getservbyport(int port, sbyte* proto);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern ushort ntohs(ushort netshort);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int GetComputerNameW(ushort* lpBuffer, uint* nSize);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int FreeLibrary(HINSTANCE__* hLibModule);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern HINSTANCE__* LoadLibraryA(sbyte* lpLibFileName);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* strcat(sbyte* strDestination, sbyte* strSource);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint GetSystemDirectoryA(sbyte* lpBuffer, uint uSize);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int setsockopt(uint s, int level, int optname, sbyte* optval, int optlen);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("ws2_32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern uint socket(int af, int type, int protocol);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern uint GetLastError();
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("secur32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int FreeContextBuffer(void* pvContextBuffer);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("secur32.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int InitializeSecurityContextW(_SecHandle* phCredential, _SecHandle* phContext, ushort* pszTargetName, uint fContextReq, uint Reserved1, uint TargetDataRep, _SecBufferDesc* pInput, uint Reserved2, _SecHandle* phNewContext, _SecBufferDesc* pOutput, uint* pfContextAttr, _LARGE_INTEGER* ptsExpiry);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void __CxxUnregisterExceptionObject(void* pExcept, int frameInfo);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int __CxxRegisterExceptionObject(void* pExcept, void* pRN);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern int __CxxQueryExceptionSize();
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int __CxxDetectRethrow(void* pExcept);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int __CxxExceptionFilter(void* pExPtrs, void* pExcept, int recursive, void* pRN);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll"), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int ProcessCxxException(void* pExcept, uint type, void* pRN);
 
 	public static void ThrowWrapped(string s, Exception e) {

@@ -224,7 +224,7 @@ public partial class Client
 			{
 				char bd = constr[ 1 ];
 				char[] delimiterChars={ bd };
-				string[] ss = constr.Split( delimiterChars );
+				string[] ss = constr.Substring( 3 ).Split( delimiterChars );
 				Int32 len = ss.Length;
 				for( int n = 0; n<len; n++ )
 				{
