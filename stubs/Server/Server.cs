@@ -52,7 +52,8 @@ public class Server
 	{
 		NegotiateAuthentication auth = null;
 		string package = null;
-		using( NetworkStream ns = new NetworkStream( s, true ) )
+		NetworkStream ns = new NetworkStream( s, true );
+		try
 		{
 			while( true )
 			{
@@ -117,6 +118,10 @@ public class Server
 				ns.Write( reply, 0, reply.Length );
 			}
 		}
+		catch( IOException )
+		{
+		}
+		ns.Close();
 		auth?.Dispose();
 	}
 
