@@ -404,7 +404,7 @@ internal class IntList {
 	}
 
 	public void Add(int v) {
-		object sync = m_Items;
+		object sync = this;
 		Monitor.Enter(sync);
 		if (m_Size == m_Count) {
 			int[] tmp = m_Items;

@@ -58,6 +58,20 @@ public class ModuleTests
 		Assert.Equal( 200, list2.Count );
 		Assert.Equal( 597, list2.get_Item( 199 ) );
 		Assert.Equal( array, array2 );
+		IntList shared = new IntList();
+		Thread[] threads = new Thread[ 8 ];
+		for( int t = 0; t < threads.Length; t++ )
+		{
+			threads[ t ] = new Thread( () => { for( int n = 0; n < 100000; n++ ) shared.Add( n ); } );
+			threads[ t ].Start();
+		}
+		foreach( Thread thread in threads )
+			thread.Join();
+		Assert.Equal( 800000, shared.Count );
+		long sum = 0;
+		for( int n = 0; n < shared.Count; n++ )
+			sum += shared.get_Item( n );
+		Assert.Equal( 8L * 99999 * 100000 / 2, sum );
 	}
 
 	[Fact]
